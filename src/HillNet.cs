@@ -371,6 +371,18 @@ public static partial class HillNet
 
         public Il2CppSystem.ReadOnlySpan<byte> Span { get; }
 
+        public SpanBuffer(byte[] bytes)
+        {
+            if (pointerOffset < 0) ResolveLayout();
+            array = new Il2CppStructArray<byte>(bytes);
+            nint span = IL2CPP.il2cpp_object_new(spanClass);
+            // The elements start past IL2CPP's array header: an Il2CppObject, the bounds pointer and
+            // max_length.
+            Marshal.WriteIntPtr(span, pointerOffset, array.Pointer + Marshal.SizeOf<Il2CppObject>() + 2 * IntPtr.Size);
+            Marshal.WriteInt32(span, lengthOffset, bytes.Length);
+            Span = new Il2CppSystem.ReadOnlySpan<byte>(span);
+        }
+
         /// <summary>Offsets of the pointer and length fields inside ReadOnlySpan&lt;byte&gt;,
         /// discovered at runtime from its IL2CPP class rather than assumed.</summary>
         private static void ResolveLayout()
@@ -434,6 +446,25 @@ internal static partial class NetReceiveHook
             Patches.NativePointer(Patches.Method(typeof(Il2Cpp.OverlandNetworkRunner), "OnReliableDataReceived")),
             OnReliableDataReceived);
         Core.Log.Msg("Hooked network receive (span pointer " + (pointerFirst ? "first" : "second") + ")");
+    }
+
+    /// <summary>
+    /// Offsets of ReadOnlySpan&lt;byte&gt;'s instance fields as its IL2CPP class reports them:
+    /// _length is the length, the other one the pointer.
+    /// </summary>
+    internal static (int pointerOffset, int lengthOffset) SpanLayout(nint spanClass)
+    {
+        int pointerOffset = -1, lengthOffset = -1;
+        nint iter = IntPtr.Zero, field;
+        while ((field = IL2CPP.il2cpp_class_get_fields(spanClass, ref iter)) != IntPtr.Zero)
+        {
+            int offset = (int)IL2CPP.il2cpp_field_get_offset(field);
+            if (Marshal.PtrToStringAnsi(IL2CPP.il2cpp_field_get_name(field)) == "_length") lengthOffset = offset;
+            else pointerOffset = offset;
+        }
+        if (pointerOffset < 0 || lengthOffset < 0)
+            throw new Exception("Couldn't find ReadOnlySpan<byte>'s pointer and length fields");
+        return (pointerOffset, lengthOffset);
     }
 
     private static void OnReliableDataReceived(

@@ -76,6 +76,16 @@ public sealed partial class Tracked<T> where T : UnityEngine.Object
         Raise(added, o);
     }
 
+    internal void Remove(nint p)
+    {
+        // A pointer that isn't known is ignored, as Add ignores one that is.
+        if (!pointers.Remove(p)) return;
+        int i = items.FindIndex(o => ((Il2CppObjectBase)(object)o).Pointer == p);
+        var gone = items[i];
+        items.RemoveAt(i);
+        Raise(removed, gone);
+    }
+
     private void Prune()
     {
         for (int i = items.Count - 1; i >= 0; i--)
