@@ -21,13 +21,9 @@ internal static class Lifecycle
 
     private static void Hook(System.Reflection.MethodBase target, Action<nint> callback)
     {
-        if (callbacks.TryGetValue(target, out var existing))
-        {
-            callbacks[target] = existing + callback;
-            return;
-        }
-        callbacks[target] = callback;
-        Patches.Apply(target, null, new HarmonyMethod(typeof(Lifecycle), nameof(Postfix)));
+        bool patched = callbacks.TryGetValue(target, out var existing);
+        callbacks[target] = existing + callback;
+        if (!patched) Patches.Apply(target, null, new HarmonyMethod(typeof(Lifecycle), nameof(Postfix)));
     }
 
     private static void Postfix(Il2CppObjectBase __instance, System.Reflection.MethodBase __originalMethod)
