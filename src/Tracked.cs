@@ -80,7 +80,7 @@ public sealed partial class Tracked<T> where T : UnityEngine.Object
     {
         // A pointer that isn't known is ignored, as Add ignores one that is.
         if (!pointers.Remove(p)) return;
-        int i = items.FindIndex(o => ((Il2CppObjectBase)(object)o).Pointer == p);
+        int i = items.FindIndex(o => o.Pointer == p);
         var gone = items[i];
         items.RemoveAt(i);
         Raise(removed, gone);
@@ -96,7 +96,7 @@ public sealed partial class Tracked<T> where T : UnityEngine.Object
             var gone = items[i];
             // The wrapper still holds its native pointer, so that address can register again
             // later.
-            pointers.Remove(((Il2CppObjectBase)(object)gone).Pointer);
+            pointers.Remove(gone.Pointer);
             items.RemoveAt(i);
             // Removed also fires here, for instances whose type has no removal hook.
             Raise(removed, gone);

@@ -76,7 +76,7 @@ internal static class Teleports
         // would drop them.
         Il2Cpp.OverlandSessionPlayers.PlayerTeleported = existing == null
             ? onTeleported
-            : ((Il2CppSystem.Delegate)Il2CppSystem.Delegate.Combine(existing, onTeleported)).Cast<Il2CppSystem.Action<PlayerRef>>();
+            : Il2CppSystem.Delegate.Combine(existing, onTeleported).Cast<Il2CppSystem.Action<PlayerRef>>();
 
         // Portable jack teleports.
         Patches.Apply(
